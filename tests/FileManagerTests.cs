@@ -140,5 +140,23 @@ namespace RSBinTool.Tests
             Assert.Equal(0, fileManager.OpenFile(Make("c.bin"), FileMode.Open));
         }
 
+        [Fact]
+        public void StartPrintsEachFileWithItsHandle()
+        {
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            Global.FileManager = null;
+            try
+            {
+                typeof(FileManager).Assembly.EntryPoint.Invoke(null, new object[] { new[] { Make("a.bin"), Make("b.bin") } });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Equal(Make("a.bin") + ": 0" + Environment.NewLine + Make("b.bin") + ": 1" + Environment.NewLine, output.ToString());
+            Assert.Empty(Global.FileManager.BaseFiles);
+        }
     }
 }
