@@ -114,8 +114,8 @@ namespace RSBinTool
         }
         public void CloseSerzFile(int index)
         {
-            // The reader is only marked closed here; its underlying stream stays open until
-            // CloseFile or CloseAllFiles closes it.
+            // Closes the reader's underlying stream too, as the caller holds no base index for it.
+            serzFiles[index].Close();
             closedSerzFiles.Add(index);
             cleanUpSerzFilesMinor();
         }

@@ -123,7 +123,7 @@ namespace RSBinTool.Tests
             Assert.Single(fileManager.SerzFiles);
             fileManager.CloseSerzFile(0);
             Assert.Empty(fileManager.SerzFiles);
-            Assert.True(fileManager.BaseFiles[0].CanRead);
+            Assert.False(fileManager.BaseFiles[0].CanRead);
         }
 
         [Fact]

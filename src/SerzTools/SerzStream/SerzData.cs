@@ -6,10 +6,14 @@ namespace SerzTools.SerzStream
     {
         FileStream baseStream;
 
-        // Keeps the stream it reads; FileManager owns the stream and closes it.
+        // Keeps the stream it reads; FileManager closes it through Close or its own lists.
         public SerzData(FileStream baseStream)
         {
             this.baseStream = baseStream;
+        }
+        public void Close()
+        {
+            baseStream.Close();
         }
     }
 }
